@@ -1,0 +1,51 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using EvdaRenStudio;
+using EvdaRenStudio.Attributes;
+using EvdaRenStudio.Core;
+using EvdaRenStudio.Core.Modes;
+using EvdaRenStudio.GUI;
+using EvdaRenStudio.KeyboardShortcuts;
+using EvdaRenStudio.Plugins;
+using EvdaRenStudio.Resources;
+using Utils;
+using EvdaRenStudio.Core.Cache;
+using CorePlugins;
+using CorePlugins.Attributes;
+using EvdaRenStudio.Core.Managers;
+
+namespace DnDMaker
+{
+    public sealed class GMLVisualMaker : IPlugin
+    {
+        internal const string PluginCommand = "start_dnd_maker";
+        public string Name
+        {
+            get { return "GMLVisualMaker"; }
+        }
+
+        public string FeatureFlag
+        {
+            get { return ""; }
+        }
+
+        public void Initialise(out List<PluginFunction> pluginCommands)
+        {
+            pluginCommands = new List<PluginFunction>();
+
+            // Only internal developers get the command and the shortcut; for everyone else the
+            // returned list stays empty and no shortcut is registered.
+            if (IDE.CurrentUser.InternalDeveloper)
+            {
+                pluginCommands.Add(new PluginFunction(PluginCommand, "yy_start_dnd_maker", "Open the Drag and Drop maker application.", "create", typeof(DnDMakerModule)));
+                // The shortcut goes through the command system by name, so it runs the same
+                // registered command as the menu entry.
+                KeyboardShortcutManager.RegisterShortcut(new GlobalShortcut("Start GMLVisualMaker", delegate { Command.execute(PluginCommand); }));
+            }
+        }
+
+        public void Unload()
+        {
+        }
+    }
+}
