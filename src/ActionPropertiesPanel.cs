@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Reflection;
 using DnDMaker.DnD;
-using DnDMaker.EDITOR;
 using EvdaRenStudio.GUI;
 using EvdaRenStudio.GUI.Gadgets;
 

@@ -111,16 +111,16 @@ namespace DnDMaker
 					// Only static sizes are counted; relative or automatic heights and margins add
 					// nothing to ActualHeight. For example, a gadget with height 24 and margins 2
 					// and 2 adds 28.
-					if (guiGadget.Height != null && guiGadget.Height.mode == eGUIAlignmentMode.Static)
+					if (guiGadget.Height != null && guiGadget.Height.mode == eGUIAlignmentMode.PIXEL)
 					{
 						ActualHeight += guiGadget.Height.value;
 					}
 					
-					if (guiGadget.MarginTop != null && guiGadget.MarginTop.mode == eGUIAlignmentMode.Static)
+					if (guiGadget.MarginTop != null && guiGadget.MarginTop.mode == eGUIAlignmentMode.PIXEL)
 					{
 						ActualHeight += guiGadget.MarginTop.value;
 					}
-					if (guiGadget.MarginBottom != null && guiGadget.MarginBottom.mode == eGUIAlignmentMode.Static)
+					if (guiGadget.MarginBottom != null && guiGadget.MarginBottom.mode == eGUIAlignmentMode.PIXEL)
 					{
 						ActualHeight += guiGadget.MarginBottom.value;
 					}

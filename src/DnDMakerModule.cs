@@ -14,7 +14,6 @@ using EvdaRenStudio.DnD.Definitions;
 using EvdaRenStudio.FileAPI;
 using EvdaRenStudio.GUI;
 using EvdaRenStudio.GUI.Gadgets;
-using EvdaRenStudio.GUI.Gadgets.Documents;
 using EvdaRenStudio.GUI.Gadgets.TextEditor;
 using EvdaRenStudio.GUI.Layout;
 using EvdaRenStudio.GUI.Styles;
@@ -92,7 +91,7 @@ namespace DnDMaker
 
         GroupCodeView m_codeView;
 
-        LayoutWizard m_layoutWizard;
+        LayoutWizard.LayoutWizard m_layoutWizard;
 
         #endregion
 
@@ -160,7 +159,7 @@ namespace DnDMaker
             m_editArea = new EditDisplayArea(this, m_makerWindow);
             m_actionPropertes = new ActionPropertiesPanel(this, m_makerWindow);
             m_codeView = new GroupCodeView(m_makerWindow);
-            m_layoutWizard = new LayoutWizard(this);
+            m_layoutWizard = new LayoutWizard.LayoutWizard(this);
             // Hookup callbacks
             m_editArea.OnActionAdded.DoEveryTime(EditArea_ActionAdded);
             m_editArea.OnGadgetSelected.DoEveryTime(EditArea_GadgetSelected);
@@ -259,7 +258,7 @@ namespace DnDMaker
 
         void EditArea_ActionAdded(DnDAction _action)
         {
-            m_libraryView.AddAction(_action);
+            m_libraryView.AddAction(_action, true);
             m_libraryView.Select(_action);
             m_layoutGroups.SetAction(_action);
             m_actionPropertes.Select(_action);
@@ -583,12 +582,12 @@ namespace DnDMaker
 
         void EditLanguage(CSVFile file, bool isdefault)
         {
-            var window = new Window(eWindowFlags.windowMovable | eWindowFlags.windowResizeWidthAndHeight | eWindowFlags.windowScrollbars);
+            var window = new Window(eWindowFlags.AllowMove | eWindowFlags.Resizable | eWindowFlags.windowScrollbars);
             window.Title = "Translation: " + EvdaRenPath.GetFileNameWithoutExtension(file.Filename);
             var cont = new Grid(1, 2, "grid_container");
             cont.GridResizeMode = eGridResizeMode.fillHeight;
-            cont.Width = new GUIAlignmentInput(100, eGUIAlignmentMode.alignPercent);
-            cont.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.alignModeLeft);
+            cont.Width = new GUIAlignmentInput(100, eGUIAlignmentMode.PERCENTAGE);
+            cont.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.PIXEL);
             cont.GridColumnLayout = new GridLayout[] { new GridLayout(1f, eGridLayoutMode.levelRelative) };
             // The first row takes all remaining height for the table, and the second is sized to
             // its content for the Done button.
@@ -596,8 +595,8 @@ namespace DnDMaker
 
             //Add the table
             var table = new TableGadget();
-            table.Width = new GUIAlignmentInput(100, eGUIAlignmentMode.alignPercent);
-            table.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.alignModeLeft);
+            table.Width = new GUIAlignmentInput(100, eGUIAlignmentMode.PERCENTAGE);
+            table.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.PIXEL);
 
             if (!isdefault)
                 table.SetHeadings(new string[] { "GMLVisualMaker_LangName", "GMLVisualMaker_LangEng", "GMLVisualMaker_LangTrans", "GMLVisualMaker_LangDesc" });

@@ -4,21 +4,19 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using Core.CoreOS.FileAPI;
-using YoYoStudio.Core.Serialisation;
-using YoYoStudio.Core.Utils;
-using YoYoStudio.DnD;
-using YoYoStudio.DnD.Definitions;
-using YoYoStudio.DnD.Gadgets;
-using YoYoStudio.FileAPI;
-using YoYoStudio.Graphics;
-using YoYoStudio.GUI;
-using YoYoStudio.GUI.Gadgets;
-using YoYoStudio.GUI.Gadgets.Documents;
-using YoYoStudio.GUI.Layout;
-using YoYoStudio.GUI.Styles;
-using YoYoStudio.Plugins;
-using YoYoStudio.TextEditor;
-using GUILayout = YoYoStudio.GUI.GUILayout;
+using EvdaRenStudio.Core.Utils;
+using EvdaRenStudio.DnD;
+using EvdaRenStudio.DnD.Definitions;
+using EvdaRenStudio.DnD.Gadgets;
+using EvdaRenStudio.FileAPI;
+using EvdaRenStudio.Graphics;
+using EvdaRenStudio.GUI;
+using EvdaRenStudio.GUI.Gadgets;
+using EvdaRenStudio.GUI.Layout;
+using EvdaRenStudio.GUI.Styles;
+using EvdaRenStudio.Plugins;
+using EvdaRenStudio.TextEditor;
+using GUILayout = EvdaRenStudio.GUI.GUILayout;
 
 namespace DnDMaker;
 
@@ -175,7 +173,7 @@ internal class EditDisplayArea
             }
             catch ( Exception e )
             {
-                Log.WriteLine( eLog.ERROR, "DnD Maker: edit action failed ->" + e.Message );
+                Log.WriteLine( eLog.error, "DnD Maker: edit action failed ->" + e.Message );
                 m_module.ShowPopUp( "GMLVisualMaker_NoActionLayout" );
                 SelectedGadget = NewLayout( 250, 150 );
             }
@@ -334,7 +332,7 @@ internal class EditDisplayArea
                 FileSystem.CreateDirectory( EDITOR_CACHE_DIR ).wait();
         } ).wait();
         var layoutName = "dnd-preview-temp-" + Guid.NewGuid();
-        var filename = YoYoPath.Combine( EDITOR_CACHE_DIR, layoutName + ".xml" );
+        var filename = EvdaRenPath.Combine( EDITOR_CACHE_DIR, layoutName + ".xml" );
         var document = LayoutManager.CreateLayoutDocument();
         SaveLayoutToDocument( layoutName, document, true );
         FileSystem.WriteXML(
@@ -357,7 +355,7 @@ internal class EditDisplayArea
                 var def    = new DnDActionDefinition( m_action.ActionName, "DnDMaker", m_action.DisplayName );
                 m_action.ToDefinition( def );
                 def.LayoutName = layoutName;
-                var node = new DnDNode( new YoYoStudio.DnD.DnDAction( def, null ), null, false );
+                var node = new DnDNode( new EvdaRenStudio.DnD.Actions.DnDAction( def, null ), null, false );
                 m_currentPreview = CreateNode( node );
                 // Clearing m_currentPreview when closing begins means the next PreviewLayout does
                 // not close a window that is already going away.
@@ -647,7 +645,7 @@ internal class EditDisplayArea
     private void RenderGizmos( TimeSpan _deltatime, rect _contentarea )
     {
         if ( m_action != null && !m_action.CanRegenerateLayout )
-            TextRenderer.DrawText( Language.GetString( "GMLVisualMaker_CantRegenerateAction" ), 5, 5, YoYoStudio.IDE.Font, eFontAlign.LEFT, eFontAlign.TOP, Colour.Red );
+            TextRenderer.DrawText( Language.GetString( "GMLVisualMaker_CantRegenerateAction" ), 5, 5, EvdaRenStudio.IDE.Font, eFontAlign.LEFT, eFontAlign.TOP, Colour.Red );
         if ( SelectedGadget == null || SelectedGadget.Destroyed ) return;
         var area = GetGadgetBounds( SelectedGadget );
         var builder = new PrimitiveBuilder<VertexFormatXYC>( ePrimType.LINE_LIST, 8, "DnDMaker Gizmos" );

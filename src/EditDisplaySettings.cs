@@ -1,5 +1,5 @@
-using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Styles;
+using EvdaRenStudio.Core.Utils;
+using EvdaRenStudio.GUI.Styles;
 
 namespace DnDMaker
 {

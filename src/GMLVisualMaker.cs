@@ -1,15 +1,10 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using EvdaRenStudio;
-using EvdaRenStudio.Attributes;
 using EvdaRenStudio.Core;
-using EvdaRenStudio.Core.Modes;
 using EvdaRenStudio.GUI;
 using EvdaRenStudio.KeyboardShortcuts;
 using EvdaRenStudio.Plugins;
-using EvdaRenStudio.Resources;
-using Utils;
-using EvdaRenStudio.Core.Cache;
 using CorePlugins;
 using CorePlugins.Attributes;
 using EvdaRenStudio.Core.Managers;

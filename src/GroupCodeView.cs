@@ -4,7 +4,6 @@ using EvdaRenStudio.GUI;
 using EvdaRenStudio.GUI.Gadgets;
 using EvdaRenStudio.GUI.Gadgets.TextEditor;
 using EvdaRenStudio.TextEditor;
-using YYCodeEditor;
 
 namespace DnDMaker
 {

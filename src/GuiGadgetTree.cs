@@ -1,9 +1,6 @@
 using System;
-using Utils;
 using EvdaRenStudio.Core;
-using EvdaRenStudio.Core.Cache;
 using EvdaRenStudio.Core.Utils;
-using EvdaRenStudio.Core.Xml;
 using EvdaRenStudio.DnD;
 using EvdaRenStudio.GUI;
 using EvdaRenStudio.GUI.Gadgets;

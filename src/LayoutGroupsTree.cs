@@ -56,8 +56,8 @@ namespace DnDMaker
             if (newStackPanel != null)
             {
                 // Offsets are reset to zero so the new stack panel places the gadget by itself.
-                gadgetDropped.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.ScreenToPixels);
-                gadgetDropped.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.ScreenToPixels);
+                gadgetDropped.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.PIXEL);
+                gadgetDropped.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.PIXEL);
                 newStackPanel.AddChildGadget(gadgetDropped, _newIndex);
                 return;
             }

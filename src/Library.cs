@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DnDMaker.DnD;
-using YoYoStudio;
-using YoYoStudio.Core.Utils;
-using YoYoStudio.GUI;
-using YoYoStudio.GUI.Gadgets;
-using YoYoStudio.GUI.Layout;
-using YoYoStudio.Plugins;
+using EvdaRenStudio;
+using EvdaRenStudio.Core.Utils;
+using EvdaRenStudio.GUI;
+using EvdaRenStudio.GUI.Gadgets;
+using EvdaRenStudio.GUI.Layout;
+using EvdaRenStudio.Plugins;
 
 namespace DnDMaker
 {
@@ -348,7 +348,7 @@ namespace DnDMaker
         /// </summary>
         private string GetSafeFileName(string _path)
         {
-            return YoYoPath.GetInvalidFileNameChars().Aggregate(_path,
+            return EvdaRenPath.GetInvalidFileNameChars().Aggregate(_path,
                                                                 (_current, _forbidden) => _current.Replace(_forbidden.ToString(), ""));
         }
 

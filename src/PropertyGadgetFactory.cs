@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using YoYoStudio.Core.Utils;
-using YoYoStudio.FileAPI;
-using YoYoStudio.GUI;
-using YoYoStudio.GUI.Gadgets;
-using YoYoStudio.GUI.Layout;
+using EvdaRenStudio.Core.Utils;
+using EvdaRenStudio.FileAPI;
+using EvdaRenStudio.GUI;
+using EvdaRenStudio.GUI.Gadgets;
+using EvdaRenStudio.GUI.Layout;
 using System.Reflection;
 using System.Xml;
 
@@ -148,7 +148,7 @@ namespace DnDMaker
 
         private static void Properties_OnError(FileError _result, String _message, object _userdata)
         {
-            Log.WriteLine(eLog.ERROR, "Cannot load property type map.");
+            Log.WriteLine(eLog.error, "Cannot load property type map.");
             StudioConsole.WriteLine("Cannot load property type map.");
         }
         #endregion
@@ -208,7 +208,7 @@ namespace DnDMaker
             GUIBase gadget = _inputGadget as GUIBase;
             if (gadget == null)
             {
-                Log.WriteLine(eLog.ERROR, "We don't have a gadget to edit the type {0}.", _propInfo.PropertyType.FullName);
+                Log.WriteLine(eLog.error, "We don't have a gadget to edit the type {0}.", _propInfo.PropertyType.FullName);
                 StudioConsole.WriteLine("We don't have a gadget to edit the type {0}.", _propInfo.PropertyType.FullName);
                 item.Destroy();
                 return null;
@@ -220,13 +220,13 @@ namespace DnDMaker
             item.FindGadget("panel_property").AddChildGadget(gadget, -1);
             // The row copies the gadget's height only when it is in pixels. Otherwise it uses 30
             // pixels.
-            if (gadget.Height != null && gadget.Height.mode == eGUIAlignmentMode.PIXELS)
+            if (gadget.Height != null && gadget.Height.mode == eGUIAlignmentMode.PIXEL)
             {
                 item.Height = new GUIAlignmentInput(gadget.Height);
             }
             else
             {
-                item.Height = new GUIAlignmentInput(FALLBACK_HEIGHT, eGUIAlignmentMode.PIXELS);
+                item.Height = new GUIAlignmentInput(FALLBACK_HEIGHT, eGUIAlignmentMode.PIXEL);
             }
             // Each edit converts the text to the property type and writes it at once. Input that
             // cannot be parsed throws from the handler.

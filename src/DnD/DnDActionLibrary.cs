@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using DnDMaker.Annotations;
-using DnDMaker.Properties;
 using EvdaRenStudio.Core.Utils;
 using EvdaRenStudio.DnD.Definitions;
 using EvdaRenStudio.FileAPI;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using DnDMaker.Layout;
-using DnDMaker.LayoutWizard.Gadgets;
 using EvdaRenStudio;
 using EvdaRenStudio.Core.Utils;
 using EvdaRenStudio.DnD;
@@ -190,7 +188,7 @@ namespace DnDMaker.LayoutWizard
 		{
 			m_propertiesPanel.Select(_gadget);
 			var propPanelGadget = m_gui.FindGadget("prop_panel", true);
-			propPanelGadget.Height = new GUIAlignmentInput(m_propertiesPanel.ActualHeight, eGUIAlignmentMode.ALIGNMENT_STATIC_PIXELS, false);
+			propPanelGadget.Height = new GUIAlignmentInput(m_propertiesPanel.ActualHeight, eGUIAlignmentMode.PIXEL, false);
 		}
 
 		public bool GetCanBeRelative()
