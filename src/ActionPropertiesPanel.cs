@@ -138,8 +138,7 @@ namespace DnDMaker
 
 		/// <summary>
 		/// Pushes model changes back into the matching input gadget. The keys are the property
-		/// names the action raises, so "icon" and "InputFields" must match those names exactly, not
-		/// the names of the gadget fields.
+		/// names the action raises, not the names of the gadget fields.
 		/// </summary>
 		private void ActionPropertyChanged(object _sender, PropertyChangedEventArgs _e)
 		{
@@ -148,13 +147,13 @@ namespace DnDMaker
 			case "ActionName":
 				m_actionName.ValueFromString(m_action.ActionName);
 				break;
-			case "InputFields":
+			case "InputItems":
 				m_inputItems.ValueFromString(m_action.InputItems.ToString());
 				break;
 			case "DisplayName":
 				m_displayName.ValueFromString(m_action.DisplayName);
 				break;
-			case "icon":
+			case "Icon":
 				m_icon.ValueFromString(m_action.Icon);
 				break;
 			case "Description":

@@ -291,6 +291,7 @@ namespace DnDMaker.DnD
 
             // Must run after the sections are built, because each sheet is sorted against this
             // library's layout.
+            if (Directory.Exists(FileSystem.PlatformSafePath(MacroExpansion.Expand(EvdaRenPath.Combine("${dndmaker_current_library_folder}", "Languages", "Source")))))
             foreach (string langFile in Directory.GetFiles(FileSystem.PlatformSafePath(MacroExpansion.Expand(EvdaRenPath.Combine("${dndmaker_current_library_folder}", "Languages", "Source"))), "*.csv"))
             {
                 // For example, "fr.csv" becomes key "fr". A repeated key replaces the earlier

@@ -210,6 +210,13 @@ namespace EvdaRenStudio
 					Print(child, _depth + 1, _text);
 				return;
 			}
+			var name = _gadget.FindGadget("panel_name", false);
+			var input = _gadget.FindGadget("panel_property", false)?.ChildGadgets.FirstOrDefault();
+			if (name != null && input != null)
+			{
+				_text.Append(' ', _depth * 2).AppendLine("row " + name.ChildGadgets.OfType<Label>().FirstOrDefault()?.Caption + ": " + input.Describe());
+				return;
+			}
 			_text.Append(' ', _depth * 2).Append(_gadget.GetType().Name);
 			if (_gadget.LayoutID != null)
 				_text.Append(" #" + _gadget.LayoutID.Name);
