@@ -20,7 +20,7 @@ namespace EvdaRenStudio
 	public static class UserInput
 	{
 		public const string HELP =
-			"type TARGET TEXT | edit TEXT | click TARGET | select TARGET [ITEM] | doubleclick NODE | " +
+			"type TARGET TEXT | edit TEXT | click TARGET | close WINDOW | select TARGET [ITEM] | doubleclick NODE | " +
 			"move NODE [NEWPARENT] [INDEX] | drop NODE TARGET X Y | mousedown|mousemove|mouseup TARGET X Y | " +
 			"answer TEXT | press HOTKEY | screen | COMMAND | HOTKEY";
 
@@ -44,6 +44,9 @@ namespace EvdaRenStudio
 					break;
 				case "click":
 					Click(Find(rest));
+					break;
+				case "close":
+					Find<Window>(rest).Close();
 					break;
 				case "select":
 					Select(words);
@@ -114,7 +117,15 @@ namespace EvdaRenStudio
 
 		private static void Select(List<string> _words)
 		{
-			var target = Find(_words[1]);
+			GUIBase target;
+			try
+			{
+				target = Find<TreeViewNode>(_words[1]);
+			}
+			catch (InvalidOperationException)
+			{
+				target = Find(_words[1]);
+			}
 			if (target is TreeViewNode node)
 				node.Tree.SelectNode(node);
 			else
