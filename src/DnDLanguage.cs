@@ -10,14 +10,10 @@ namespace DnDMaker
 	{
 		/// <summary>
 		/// Reads the source sheet, expands the ${name} macros in each entry's English and
-		/// translation text, and writes every entry to the destination in the same format. A
-		/// dialog that gave no path leaves both files alone.
+		/// translation text, and writes every entry to the destination in the same format.
 		/// </summary>
 		public static void ExpandLanguageFile(string _source, string _destination)
 		{
-			if (string.IsNullOrEmpty(_source) || string.IsNullOrEmpty(_destination))
-				return;
-
 			var file = new CSVFile();
 			file.Load(_source);
 			foreach (var entry in file.Entries)

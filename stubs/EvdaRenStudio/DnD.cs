@@ -319,12 +319,18 @@ namespace EvdaRenStudio.DnD.Arguments
 		public int GroupIndex { get; set; } = -1;
 		public string Value { get; set; }
 		public string Organization => ORGANIZATION;
-		public abstract string Name { get; }
+		public string Name { get; }
 		public string LocalisedGadgetName => Name;
 		protected override float DefaultWidth => 200;
 
 		public WeakEventStruct<GadgetPropertyChanged> OnPropertyChanged { get; } = new WeakEventStruct<GadgetPropertyChanged>();
 		public WeakEventStruct<Action<string>> OnValueChanged { get; } = new WeakEventStruct<Action<string>>();
+
+		protected DnDArgument(string _name, string _value)
+		{
+			Name = _name;
+			Value = _value;
+		}
 
 		public string TagName
 		{
@@ -352,61 +358,44 @@ namespace EvdaRenStudio.DnD.Arguments
 	public class DnDExpressionInput : DnDArgument
 	{
 		public bool IsTemp { get; set; }
-		public override string Name => "Expression";
 
-		public DnDExpressionInput()
+		public DnDExpressionInput() : base("Expression", "0")
 		{
-			Value = "0";
 		}
 	}
 
 	public class DnDBooleanInput : DnDArgument
 	{
-		public override string Name => "Boolean";
-
-		public DnDBooleanInput()
+		public DnDBooleanInput() : base("Boolean", "false")
 		{
-			Value = "false";
 		}
 	}
 
 	public class DnDColorPicker : DnDArgument
 	{
-		public override string Name => "Colour";
-
-		public DnDColorPicker()
+		public DnDColorPicker() : base("Colour", "$FFFFFFFF")
 		{
-			Value = "$FFFFFFFF";
 		}
 	}
 
 	public class DnDResourceSelection : DnDArgument
 	{
-		public override string Name => "Resource";
-
-		public DnDResourceSelection()
+		public DnDResourceSelection() : base("Resource", "noone")
 		{
-			Value = "noone";
 		}
 	}
 
 	public class DnDDirectionalInput : DnDArgument
 	{
-		public override string Name => "Direction";
-
-		public DnDDirectionalInput()
+		public DnDDirectionalInput() : base("Direction", "0")
 		{
-			Value = "0";
 		}
 	}
 
 	public class DnDIsRelative : DnDArgument
 	{
-		public override string Name => "Relative";
-
-		public DnDIsRelative()
+		public DnDIsRelative() : base("Relative", "false")
 		{
-			Value = "false";
 		}
 	}
 }

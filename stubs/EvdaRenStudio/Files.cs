@@ -137,7 +137,7 @@ namespace EvdaRenStudio.FileAPI
 	}
 
 	/// <summary>
-	/// Waits for the host's user: a path answers it, "cancel" gives no path. An open dialog given
+	/// Waits for the host's user: a path answers it, "cancel" closes it and runs neither callback. An open dialog given
 	/// a file (or folder) that does not exist reports NOT_FOUND.
 	/// </summary>
 	internal class FileDialog : IOpenFileDialog, ISaveFileDialog, IPrompt
@@ -176,10 +176,7 @@ namespace EvdaRenStudio.FileAPI
 		{
 			IDE.Prompts.Remove(this);
 			if (_answer == "cancel")
-			{
-				m_onResult(null, null);
 				return;
-			}
 			var path = FileSystem.Resolve(_answer);
 			if (m_open && !(SelectFolder ? Directory.Exists(path) : File.Exists(path)))
 			{
