@@ -924,7 +924,7 @@ namespace DnDMaker
                 return;
             }
             var selected = m_editArea.GetSelectedGadget();
-            if (selected == null)
+            if (!(selected is IDnDGadgetBase))
             {
                 ShowPopUp("GMLVisualMaker_NoSelectedGadget");
                 return;

@@ -206,6 +206,15 @@ namespace EvdaRenStudio.DnD
 			typeof(DnDResourceSelection), typeof(DnDDirectionalInput), typeof(DnDIsRelative)
 		};
 
+		/// <summary>
+		/// Drag and Drop gadgets come with a size in pixels.
+		/// </summary>
+		internal static void SetSize(GUIBase _gadget, float _width, float _height)
+		{
+			_gadget.Width = new GUIAlignmentInput(_width, eGUIAlignmentMode.PIXEL);
+			_gadget.Height = new GUIAlignmentInput(_height, eGUIAlignmentMode.PIXEL);
+		}
+
 		public static IEnumerable<DndGadgetInfo> GetInstalledGadgets() => s_gadgets.Select(Info).ToList();
 
 		public static IEnumerable<DndGadgetInfo> GetInstalledArguments() => s_arguments.Select(Info).ToList();
@@ -276,8 +285,11 @@ namespace EvdaRenStudio.DnD.Gadgets
 	{
 		public int GroupIndex { get; set; } = -1;
 		public string LocalisedGadgetName => "Stack Panel";
-		protected override float DefaultWidth => 200;
-		protected override float DefaultHeight => 100;
+
+		public DnDStackPanel()
+		{
+			DnDManager.SetSize(this, 200, 100);
+		}
 
 		public IEnumerable<PropertyInfo> GetEditableProperties() => Array.Empty<PropertyInfo>();
 	}
@@ -286,11 +298,10 @@ namespace EvdaRenStudio.DnD.Gadgets
 	{
 		public int GroupIndex { get; set; } = -1;
 		public string LocalisedGadgetName => "Grid";
-		protected override float DefaultWidth => 200;
-		protected override float DefaultHeight => 100;
 
 		public DnDGrid() : base(2, 1, "dnd_grid")
 		{
+			DnDManager.SetSize(this, 200, 100);
 		}
 
 		public IEnumerable<PropertyInfo> GetEditableProperties() => Array.Empty<PropertyInfo>();
@@ -300,6 +311,11 @@ namespace EvdaRenStudio.DnD.Gadgets
 	{
 		public int GroupIndex { get; set; } = -1;
 		public string LocalisedGadgetName => "Label";
+
+		public DnDLabel()
+		{
+			DnDManager.SetSize(this, 100, 24);
+		}
 
 		public IEnumerable<PropertyInfo> GetEditableProperties() => new[] { typeof(Label).GetProperty("Caption") };
 	}
@@ -321,7 +337,6 @@ namespace EvdaRenStudio.DnD.Arguments
 		public string Organization => ORGANIZATION;
 		public string Name { get; }
 		public string LocalisedGadgetName => Name;
-		protected override float DefaultWidth => 200;
 
 		public WeakEventStruct<GadgetPropertyChanged> OnPropertyChanged { get; } = new WeakEventStruct<GadgetPropertyChanged>();
 		public WeakEventStruct<Action<string>> OnValueChanged { get; } = new WeakEventStruct<Action<string>>();
@@ -330,6 +345,7 @@ namespace EvdaRenStudio.DnD.Arguments
 		{
 			Name = _name;
 			Value = _value;
+			DnDManager.SetSize(this, 200, 24);
 		}
 
 		public string TagName

@@ -194,8 +194,8 @@ namespace EvdaRenStudio.GUI
 		public WeakEventStruct<Action<List<GUIBase>, float, float>> OnGadgetDropped = new WeakEventStruct<Action<List<GUIBase>, float, float>>();
 		public WeakEventStruct<Func<List<GUIBase>, float, float, GUIBase>> OnPreviewDropTarget = new WeakEventStruct<Func<List<GUIBase>, float, float, GUIBase>>();
 
-		protected virtual float DefaultWidth => 100;
-		protected virtual float DefaultHeight => 24;
+		private const float DEFAULT_WIDTH = 100;
+		private const float DEFAULT_HEIGHT = 24;
 
 		/// <summary>
 		/// A gadget has one parent: adding it elsewhere first takes it from the old one.
@@ -260,8 +260,8 @@ namespace EvdaRenStudio.GUI
 		/// </summary>
 		public rect GetArea()
 		{
-			var w = Size(Width, DefaultWidth, _p => _p.GetArea().w);
-			var h = Size(Height, DefaultHeight, _p => _p.GetArea().h);
+			var w = Size(Width, DEFAULT_WIDTH, _p => _p.GetArea().w);
+			var h = Size(Height, DEFAULT_HEIGHT, _p => _p.GetArea().h);
 			var x = (MarginLeft?.value ?? 0) + (Left?.value ?? 0);
 			var y = (MarginTop?.value ?? 0) + (Top?.value ?? 0);
 			if (parent is GUI.Gadgets.StackPanel stack)
