@@ -481,11 +481,12 @@ namespace DnDMaker
             // Offer to save the library
             if (m_isLibrary)
             {
-                // Answering No clears m_isLibrary, so the repeated call passes this check and goes
+                // Either answer clears m_isLibrary, so the repeated call passes this check and goes
                 // to the file dialog.
                 ShowQuestion("GMLVisualMaker_UnsavedLibrary", () =>
                 {
                     SaveLibrary();
+                    m_isLibrary = false;
                     LoadLibrary();
                 }, () =>
                 {
