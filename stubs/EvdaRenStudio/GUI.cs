@@ -255,7 +255,7 @@ namespace EvdaRenStudio.GUI
 		}
 
 		/// <summary>
-		/// The gadget's area in its parent's space: stacked under its earlier siblings in a stack
+		/// The gadget's area in its parent's space: stacked under the sibling before it in a stack
 		/// panel, else at Left and Top. Sizes in percent are of the parent's size.
 		/// </summary>
 		public rect GetArea()
@@ -267,11 +267,9 @@ namespace EvdaRenStudio.GUI
 			if (parent is GUI.Gadgets.StackPanel stack)
 			{
 				y = MarginTop?.value ?? 0;
-				foreach (var sibling in stack.ChildGadgets.TakeWhile(_s => _s != this))
-				{
-					var area = sibling.GetArea();
-					y = area.bottom + (sibling.MarginBottom?.value ?? 0) + (MarginTop?.value ?? 0);
-				}
+				var previous = stack.ChildGadgets.TakeWhile(_s => _s != this).LastOrDefault();
+				if (previous != null)
+					y += previous.GetArea().bottom + (previous.MarginBottom?.value ?? 0);
 			}
 			return new rect(x, y, x + w, y + h);
 		}

@@ -141,11 +141,21 @@ namespace EvdaRenStudio.Core.Managers
 			return gadget;
 		}
 
+		private static readonly Dictionary<string, Type> s_gadgetTypes = new Dictionary<string, Type>();
+
+		/// <summary>
+		/// The gadget class of that name in the loaded assemblies; a class once found is kept.
+		/// </summary>
 		private static Type GadgetType(string _name)
 		{
-			return AppDomain.CurrentDomain.GetAssemblies()
+			if (s_gadgetTypes.TryGetValue(_name, out var known))
+				return known;
+			var type = AppDomain.CurrentDomain.GetAssemblies()
 				.SelectMany(_a => { try { return _a.GetTypes(); } catch (ReflectionTypeLoadException) { return Array.Empty<Type>(); } })
 				.FirstOrDefault(_t => _t.Name == _name && typeof(GUIBase).IsAssignableFrom(_t) && !_t.IsAbstract);
+			if (type != null)
+				s_gadgetTypes[_name] = type;
+			return type;
 		}
 
 		public DesktopTab OpenLocalisedDesktopTab(string _title)
