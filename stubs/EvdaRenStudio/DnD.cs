@@ -244,21 +244,11 @@ namespace EvdaRenStudio.DnD
 				if (node.Action == null || !node.Action.Definition.Codes.TryGetValue("gml", out var entry))
 					continue;
 				var text = entry.Entry ?? "";
-				foreach (var argument in Descendants(node).OfType<DnDArgument>().Where(_a => !string.IsNullOrEmpty(_a.TagName)))
+				foreach (var argument in GUIBase.Tree(node).OfType<DnDArgument>().Where(_a => !string.IsNullOrEmpty(_a.TagName)))
 					text = text.Replace("$(" + argument.TagName + ")", argument.Value);
 				code.AppendLine(text);
 			}
 			_onResult(code.ToString());
-		}
-
-		private static IEnumerable<GUIBase> Descendants(GUIBase _gadget)
-		{
-			foreach (var child in _gadget.ChildGadgets.Concat(_gadget.Gadgets))
-			{
-				yield return child;
-				foreach (var nested in Descendants(child))
-					yield return nested;
-			}
 		}
 	}
 }

@@ -248,6 +248,17 @@ namespace EvdaRenStudio.GUI
 			return null;
 		}
 
+		/// <summary>
+		/// The gadget and everything in it, children and held gadgets, depth first.
+		/// </summary>
+		public static IEnumerable<GUIBase> Tree(GUIBase _gadget)
+		{
+			yield return _gadget;
+			foreach (var child in _gadget.ChildGadgets.Concat(_gadget.Gadgets).ToList())
+				foreach (var nested in Tree(child))
+					yield return nested;
+		}
+
 		public void DirtyLayout() => RequireRender = true;
 
 		public void UpdateLayout(bool _force)

@@ -32,11 +32,11 @@ namespace EvdaRenStudio
 			var words = Split(_line);
 			if (words.Count == 0)
 				return;
-			var rest = Rest(_line, 1);
+			var rest = Rest(words, 1);
 			switch (words[0])
 			{
 				case "type":
-					Find(words[1]).UserInput(Rest(_line, 2));
+					Find(words[1]).UserInput(Rest(words, 2));
 					break;
 				case "edit":
 					var label = All().OfType<Label>().LastOrDefault(_l => _l.IsEditing) ?? throw new InvalidOperationException("No label is being edited");
@@ -139,7 +139,7 @@ namespace EvdaRenStudio
 		private static void Drop(TreeViewNode _node, GUIBase _target, float _x, float _y)
 		{
 			var dragged = new List<GUIBase> { _node };
-			var taker = Tree(_target).Where(_g => _g.OnGadgetDropped.HasListeners).LastOrDefault()
+			var taker = GUIBase.Tree(_target).Where(_g => _g.OnGadgetDropped.HasListeners).LastOrDefault()
 				?? throw new InvalidOperationException("Nothing there takes a drop");
 			if (taker.OnWillAcceptDragGadget.HasListeners && !(bool)taker.OnWillAcceptDragGadget.Throw(dragged, _x, _y))
 				throw new InvalidOperationException("The drop is refused");
@@ -152,7 +152,7 @@ namespace EvdaRenStudio
 
 		public static T Find<T>(string _target) where T : GUIBase
 		{
-			IEnumerable<GUIBase> scope = IDE.WindowManager.Windows.AsEnumerable().Reverse().SelectMany(Tree);
+			IEnumerable<GUIBase> scope = IDE.WindowManager.Windows.AsEnumerable().Reverse().SelectMany(GUIBase.Tree);
 			var parts = _target.Split('/');
 			for (int i = 0; i < parts.Length; i++)
 			{
@@ -168,7 +168,7 @@ namespace EvdaRenStudio
 					?? throw new InvalidOperationException("No gadget '" + _target + "' on screen");
 				if (i == parts.Length - 1)
 					return (T)found;
-				scope = Tree(found).Skip(1);
+				scope = GUIBase.Tree(found).Skip(1);
 			}
 			throw new InvalidOperationException("No gadget '" + _target + "'");
 		}
@@ -185,18 +185,7 @@ namespace EvdaRenStudio
 			}
 		}
 
-		/// <summary>
-		/// The gadget and everything in it, depth first.
-		/// </summary>
-		public static IEnumerable<GUIBase> Tree(GUIBase _gadget)
-		{
-			yield return _gadget;
-			foreach (var child in _gadget.ChildGadgets.Concat(_gadget.Gadgets).ToList())
-				foreach (var nested in Tree(child))
-					yield return nested;
-		}
-
-		private static IEnumerable<GUIBase> All() => IDE.WindowManager.Windows.ToList().SelectMany(Tree);
+		private static IEnumerable<GUIBase> All() => IDE.WindowManager.Windows.ToList().SelectMany(GUIBase.Tree);
 
 		/// <summary>
 		/// The screen as text: each open window with its gadgets nested (class, id, what it
@@ -272,12 +261,8 @@ namespace EvdaRenStudio
 		}
 
 		/// <summary>
-		/// The line after its first _count words, as typed.
+		/// The words after the first _count, joined by single spaces.
 		/// </summary>
-		private static string Rest(string _line, int _count)
-		{
-			var words = Split(_line);
-			return string.Join(" ", words.Skip(_count));
-		}
+		private static string Rest(List<string> _words, int _count) => string.Join(" ", _words.Skip(_count));
 	}
 }
