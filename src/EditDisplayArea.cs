@@ -147,7 +147,9 @@ internal class EditDisplayArea
                     // The root is sized and min-sized to the loaded gadget, so the edit area fits
                     // the saved layout exactly.
                     ResizeNode( g.Width.value, g.Height.value );
-                    m_currentNode.AddChildGadget( g );
+                    // A saved root panel that wraps several gadgets hands them to the new root.
+                    if ( g is IDnDGadgetBase ) m_currentNode.AddChildGadget( g );
+                    else foreach ( var child in g.ChildGadgets.ToList() ) m_currentNode.AddChildGadget( child );
                 }
                 else
                 {
@@ -157,7 +159,8 @@ internal class EditDisplayArea
                         if ( gadgets[0] is GUIBase g )
                         {
                             ResizeNode( g.Width.value, g.Height.value );
-                            m_currentNode.AddChildGadget( g );
+                            if ( g is IDnDGadgetBase ) m_currentNode.AddChildGadget( g );
+                            else foreach ( var child in g.ChildGadgets.ToList() ) m_currentNode.AddChildGadget( child );
                             // The first load from a registered layout is written into the module
                             // document, which also caches the element for the next Set.
                             BuildToAction( m_module.LayoutDocument );
@@ -790,7 +793,7 @@ internal class EditDisplayArea
             return true;
         // A point just outside the selected gadget still counts as over it while it lies on one of
         // the gadget's handles.
-        return SelectedGadget == _gadget && CheckMouseOverResizeEdge( _mousex, _mousey ) != eResizeFlags.E_NONE;
+        return SelectedGadget == _gadget && CheckMouseOverResizeEdge( _mousex - m_currentNode.Left.value, _mousey - m_currentNode.Top.value ) != eResizeFlags.E_NONE;
     }
 
     /// <summary>

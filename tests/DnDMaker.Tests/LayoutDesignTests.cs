@@ -80,6 +80,31 @@ namespace DnDMaker.Tests
 		}
 
 		[Fact]
+		public void AClickBesideTheSelectedGadgetsHandlesSelectsTheGadgetUnderIt()
+		{
+			// b at Left 50, Top 90 is selected; its top handles reach into a.
+			using var maker = new Maker().EditedAction().Do(DropA, "type TagName a", "drop tree_arguments/Boolean preview_panel 100 140",
+				"mousedown preview_panel 150 90", "mousemove preview_panel 160 95");
+			Assert.Contains("- Expression: a *", maker.Screen);
+			var (a, b) = (maker.Find("DnDExpressionInput"), maker.Find("DnDBooleanInput"));
+			Assert.Equal((60f, 35f, 90f), (a.Left.value, a.Top.value, b.Top.value));
+		}
+
+		[Fact]
+		public void ALayoutOfSeveralGadgetsIsEditedAgainAsItsGadgets()
+		{
+			using var maker = TwoArguments().Do("dndmaker_savenode", "select Maths", "dndmaker_newnode", "edit Sub", "select Add", "dndmaker_editnode");
+			Assert.Contains("- Boolean: b", maker.Screen);
+			maker.Do("mousedown preview_panel 150 90", "mousemove preview_panel 160 95", "mouseup preview_panel 160 95");
+			Assert.Contains("- Expression: a *", maker.Screen);
+			Assert.Equal((60f, 35f), (maker.Find("DnDExpressionInput").Left.value, maker.Find("DnDExpressionInput").Top.value));
+			maker.Do("dndmaker_savenode", "select Sub", "dndmaker_editnode", "select Add", "dndmaker_editnode");
+			var root = maker.Find("DnDExpressionInput").parent;
+			Assert.Same(maker.Find("preview_panel"), root.parent);
+			Assert.Equal(2, root.ChildGadgets.Count);
+		}
+
+		[Fact]
 		public void TypingIntoRowsRenamesTheTagInTheGroupsAndMovesTheGadget()
 		{
 			using var maker = new Maker().EditedAction().Do(DropA, "type TagName a", "type Left 40");
