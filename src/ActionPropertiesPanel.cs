@@ -199,9 +199,8 @@ namespace DnDMaker
 		#endregion
 
 		/// <summary>
-		/// Clears both panels but drops only the action reference; the section keeps its
-		/// subscription and m_section, so selecting that same section again returns early and shows
-		/// no section panel.
+		/// Clears both panels and drops the section and action references with their
+		/// subscriptions, so selecting the same section again shows its panel anew.
 		/// </summary>
 		public void Deselect()
 		{
@@ -209,6 +208,13 @@ namespace DnDMaker
 			{
 				m_sectionPanel.RemoveFromParent();
 				m_sectionPanel.Destroy();
+				m_sectionPanel = null;
+			}
+
+			if ( m_section != null )
+			{
+				m_section.PropertyChanged -= SectionPropertyChanged;
+				m_section = null;
 			}
 			
 			if ( m_currentStackPanel != null )

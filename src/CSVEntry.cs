@@ -29,12 +29,22 @@ namespace DnDMaker
 				return false;
 
 			Name = parts[0];
-			// Only the outer quotes are stripped; doubled quotes inside the text stay as they are.
-			EnglishVersion = parts[1].Trim('"');
-			Translation = parts[2].Trim('"');
-			Restrictions = parts[3].Trim('"');
-			Description = parts[4].Trim('"');
+			EnglishVersion = Unquote(parts[1]);
+			Translation = Unquote(parts[2]);
+			Restrictions = Unquote(parts[3]);
+			Description = Unquote(parts[4]);
 			return true;
+		}
+
+		/// <summary>
+		/// A quoted field loses its one pair of outer quotes, and each doubled quote inside it
+		/// becomes one again, as ToString wrote it.
+		/// </summary>
+		private static string Unquote(string _field)
+		{
+			if (_field.Length < 2 || _field[0] != '"' || _field[_field.Length - 1] != '"')
+				return _field;
+			return _field.Substring(1, _field.Length - 2).Replace("\"\"", "\"");
 		}
 
 		public override string ToString()

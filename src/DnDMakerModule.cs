@@ -334,6 +334,11 @@ namespace DnDMaker
         [PluginFunction("dndmaker_regeneratelayout", "", "Regenerate current layout in the loaded library")]
         public void RegenerateCurrentLayout()
         {
+            if (CurrentAction == null)
+            {
+                ShowPopUp("GMLVisualMaker_NotEditingAction");
+                return;
+            }
             // Regeneration is allowed only for actions that report they can regenerate their
             // layout.
             if (!m_currentAction.CanRegenerateLayout)
@@ -533,6 +538,9 @@ namespace DnDMaker
                     var langMenu = m_makerWindow.FindGadget<MenuBarEntry>("menu_translations");
                     if (langMenu != null)
                     {
+                        // The sheets of an earlier library leave the menu first.
+                        foreach (var entry in langMenu.ContextMenu.ChildGadgets.ToList())
+                            entry.RemoveFromParent();
                         foreach (var file in m_library.TranslationFiles.Keys)
                         {
                             var fileKey = file;
@@ -641,8 +649,6 @@ namespace DnDMaker
             doneButton.OnButtonClick.DoEveryTime(() =>
             {
                 window.Close();
-                RemoveShortcuts(m_shortcuts);
-                m_shortcuts = null;
             });
 
             cont.AddChildGadget(doneButton, 1, 0);
@@ -1074,8 +1080,6 @@ namespace DnDMaker
                         if (!window.Destroyed)
                         {
                             window.Close();
-                            RemoveShortcuts(m_shortcuts);
-                            m_shortcuts = null;
                         }
                     });
                 }
@@ -1227,15 +1231,19 @@ namespace DnDMaker
         }
 
         /// <summary>
-        /// Only the managed path clears the static m_isActive; the finalizer path does not.
-        /// m_disposed makes repeated calls do nothing.
+        /// Only the managed path clears the static m_isActive and unregisters the maker's
+        /// shortcuts; the finalizer path does not. m_disposed makes repeated calls do nothing.
         /// </summary>
         void Dispose(bool _alsoManaged)
         {
             if (m_disposed)
                 return;
             if (_alsoManaged)
+            {
                 m_isActive = false;
+                RemoveShortcuts(m_shortcuts);
+                m_shortcuts = null;
+            }
             m_disposed = true;
         }
     }

@@ -44,7 +44,7 @@ internal class EditDisplayArea
     /// A value of -1 means no custom cursor is installed; any other value is the id to pass to
     /// RemoveCursor.
     /// </summary>
-    private          int                          m_cursorId;
+    private          int                          m_cursorId = -1;
     public bool HasUnsavedChanges { get; set; }
     public WeakEventStruct<ActionAdded> OnActionAdded = new ();
     public WeakEventStruct<GadgetSelected> OnGadgetSelected = new ();
@@ -137,11 +137,13 @@ internal class EditDisplayArea
                     if ( gadget == null )
                     {
                         m_module.ShowPopUp( "GMLVisualMaker_NoActionLayout" );
+                        AddNodeToDesigner();
                         return;
                     }
                     if ( gadget is not GUIBase g )
                     {
                         m_module.ShowPopUp( "GMLVisualMaker_NoActionLayout" );
+                        AddNodeToDesigner();
                         return;
                     }
                     // The root is sized and min-sized to the loaded gadget, so the edit area fits
@@ -259,11 +261,12 @@ internal class EditDisplayArea
 
     /// <summary>
     /// The node is restyled and moved to 0,0 only while it is serialised, so the saved layout
-    /// starts at the origin. Style and position are restored afterwards.
+    /// starts at the origin. Style, colour and position are restored afterwards.
     /// </summary>
     private void SaveLayoutToDocument( string _layoutName, XmlDocument _document, bool _preview = false )
     {
         var oldStyle = m_currentNode.StyleName;
+        var oldColour = m_currentNode.ContentColour;
         var oldLeft = m_currentNode.Left;
         var oldTop = m_currentNode.Top;
         m_currentNode.StyleName = "default_scrollpanel";
@@ -305,6 +308,7 @@ internal class EditDisplayArea
             m_module.ShowPopUp( "GMLVisualMaker_InvalidActionName" );
         }
         m_currentNode.StyleName = oldStyle;
+        m_currentNode.ContentColour = oldColour;
         m_currentNode.Left = oldLeft;
         m_currentNode.Top = oldTop;
     }
@@ -361,17 +365,17 @@ internal class EditDisplayArea
                 var node = new DnDNode( new EvdaRenStudio.DnD.Actions.DnDAction( def, null ), null, false );
                 m_currentPreview = CreateNode( node );
                 // Clearing m_currentPreview when closing begins means the next PreviewLayout does
-                // not close a window that is already going away.
+                // not close a window that is already going away; the preview ends once, when the
+                // window is destroyed.
                 m_currentPreview.OnCloseBegin.DoEveryTime( () =>
                 {
                     m_currentPreview = null;
-                    _previewEnd?.Invoke();
                 } );
                 m_currentPreview.OnDestroyed.DoEveryTime( _guibase => { _previewEnd?.Invoke(); } );
                 _getNode?.Invoke( node );
                 FileSystem.DeleteFile( filename );
             },
-            ( _error, _message, _data ) => { } );
+            ( _error, _message, _data ) => { m_module.ShowPopUp( "GMLVisualMaker_CantShowPreview" ); } );
     }
 
     /// <summary>
@@ -526,7 +530,7 @@ internal class EditDisplayArea
                 // step that would go to MinResizeY or below is ignored.
                 if ( SelectedGadget.Height.value - offsety > m_settings.MinResizeY )
                 {
-                    SelectedGadget.Top = new GUIAlignmentInput( ( float ) Math.Floor( SelectedGadget.Top.value + offsety ), eGUIAlignmentMode.PIXEL );
+                    SelectedGadget.Top = new GUIAlignmentInput( ( float ) Math.Floor( ( SelectedGadget.Top?.value ?? 0 ) + offsety ), eGUIAlignmentMode.PIXEL );
                     SelectedGadget.Height = new GUIAlignmentInput( ( float ) Math.Floor( SelectedGadget.Height.value - offsety ), eGUIAlignmentMode.PIXEL );
                 }
             }
@@ -551,7 +555,7 @@ internal class EditDisplayArea
                 {
                     // Same rule as the top edge: Left and Width change together so the right edge
                     // stays fixed. Values are floored to whole pixels.
-                    SelectedGadget.Left = new GUIAlignmentInput( ( float ) Math.Floor( SelectedGadget.Left.value + offsetx ), eGUIAlignmentMode.PIXEL );
+                    SelectedGadget.Left = new GUIAlignmentInput( ( float ) Math.Floor( ( SelectedGadget.Left?.value ?? 0 ) + offsetx ), eGUIAlignmentMode.PIXEL );
                     SelectedGadget.Width = new GUIAlignmentInput( ( float ) Math.Floor( SelectedGadget.Width.value - offsetx ), eGUIAlignmentMode.PIXEL );
                 }
             }

@@ -14,6 +14,7 @@ namespace DnDMaker
     public sealed class GMLVisualMaker : IPlugin
     {
         internal const string PluginCommand = "start_dnd_maker";
+        GlobalShortcut m_shortcut;
         public string Name
         {
             get { return "GMLVisualMaker"; }
@@ -35,12 +36,15 @@ namespace DnDMaker
                 pluginCommands.Add(new PluginFunction(PluginCommand, "yy_start_dnd_maker", "Open the Drag and Drop maker application.", "create", typeof(DnDMakerModule)));
                 // The shortcut goes through the command system by name, so it runs the same
                 // registered command as the menu entry.
-                KeyboardShortcutManager.RegisterShortcut(new GlobalShortcut("Start GMLVisualMaker", delegate { Command.execute(PluginCommand); }));
+                m_shortcut = new GlobalShortcut("Start GMLVisualMaker", delegate { Command.execute(PluginCommand); });
+                KeyboardShortcutManager.RegisterShortcut(m_shortcut);
             }
         }
 
         public void Unload()
         {
+            if (m_shortcut != null)
+                KeyboardShortcutManager.UnregisterShortcut(m_shortcut);
         }
     }
 }

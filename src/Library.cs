@@ -87,7 +87,7 @@ namespace DnDMaker
         /// </summary>
         public DnDLibrary Build()
         {
-            DnDLibrary root = m_libraryNode.Tag as DnDLibrary;
+            DnDLibrary root = m_libraryNode?.Tag as DnDLibrary;
             if (root == null)
             {
                 return null;

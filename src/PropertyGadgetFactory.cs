@@ -199,11 +199,12 @@ namespace DnDMaker
                 InputGadgetInfo input;
                 if (!info.PropertyGadgets.TryGetValue(_propInfo.Name, out input))
                 {
-                    // A null DefaultGadget here makes the next call throw.
+                    // A null DefaultGadget here falls back to a text box, as for a type the map
+                    // does not list.
                     input = info.DefaultGadget;
                 }
-                _inputGadget = input.GadgetConstructor();
-                gadgetStyle = input.GadgetStyle;
+                _inputGadget = input != null ? input.GadgetConstructor() : new TextBox();
+                gadgetStyle = input != null ? input.GadgetStyle : "properties_textbox";
             }
             GUIBase gadget = _inputGadget as GUIBase;
             if (gadget == null)

@@ -80,6 +80,13 @@ namespace DnDMaker.Tests
 		}
 
 		[Fact]
+		public void DraggingTheTopLeftHandleOfAGadgetWithoutLeftAndTopStartsThemAtZero()
+		{
+			using var maker = new Maker().EditedAction().Do(DropA, "type Left", "type Top", "mousedown preview_panel 50 50", "mousemove preview_panel 55 56");
+			Place(maker.Find<DnDExpressionInput>("DnDExpressionInput"), 5, 6, 195, 18);
+		}
+
+		[Fact]
 		public void AClickBesideTheSelectedGadgetsHandlesSelectsTheGadgetUnderIt()
 		{
 			// b at Left 50, Top 90 is selected; its top handles reach into a.

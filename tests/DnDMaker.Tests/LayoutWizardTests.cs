@@ -65,6 +65,13 @@ namespace DnDMaker.Tests
 		}
 
 		[Fact]
+		public void RegenerateWithoutAnEditedActionSaysSo()
+		{
+			using var maker = new Maker().NewLibrary().Do("dndmaker_regeneratelayout");
+			Assert.Contains("popup_label GMLVisualMaker_NotEditingAction", maker.Screen);
+		}
+
+		[Fact]
 		public void RegenerateAllRebuildsAndSavesEveryActionWithStoredRows()
 		{
 			using var maker = TwoRows(new Maker().EditedAction("First"));

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -60,6 +61,14 @@ namespace DnDMaker.Tests
 			maker.Do("dndmaker_closepopup", "select Maths", "dndmaker_removesectionoraction");
 			Assert.Equal("MyLib", Outline(maker));
 			Assert.DoesNotContain("row ", maker.Screen);
+		}
+
+		[Fact]
+		public void EditingAnotherActionOfTheSectionAfterRemovingTheEditedOneShowsTheSectionRowAgain()
+		{
+			using var maker = new Maker().EditedAction().Do("dndmaker_newnode", "edit Sub", "dndmaker_editnode", "dndmaker_removesectionoraction",
+				"select Add", "dndmaker_editnode");
+			Assert.Equal("GMStdCatDefault", maker.Find<TextBox>("DisplayName").Text);
 		}
 
 		[Fact]
@@ -168,12 +177,22 @@ namespace DnDMaker.Tests
 		public void EachSheetOfALoadedLibraryOpensAsATableWhoseEditedCellIsSaved()
 		{
 			using var maker = SavedLibraryWithSheets();
-			var entries = maker.Find<MenuBarEntry>("menu_translations").ContextMenu.ChildGadgets.OfType<MenuEntry>().Select(_e => _e.Caption).ToList();
+			var entries = Sheets(maker);
 			Assert.Equal(new[] { "de", "fr" }, entries.OrderBy(_e => _e));
 			maker.Do("click menu_translations/MenuEntry#" + (entries.IndexOf("fr") + 1));
 			Assert.Contains("Translation: fr", maker.Screen);
-			maker.Do("type TableGadget/TextBox#2 Plus", "dndmaker_savelibrary");
+			Assert.Equal("Add \"it\"", maker.Find<TextBox>("TableGadget/TextBox#2").Text);
+			maker.Do("type TableGadget/TextBox#2 Plus", "click Button", "Save");
 			Assert.Equal("Add,\"Plus\",\"Plus\",,desc", File.ReadAllText(Lib(maker, "MyLib", "Languages", "Source", "fr.csv")).Trim());
+			Assert.Equal(Sheet, File.ReadAllText(Lib(maker, "MyLib", "Languages", "Source", "de.csv")).Trim());
+		}
+
+		[Fact]
+		public void LoadingTheLibraryAgainListsEachSheetOnce()
+		{
+			using var maker = SavedLibraryWithSheets();
+			maker.Do("dndmaker_loadlibrary", "no", "answer " + Lib(maker, "MyLib", "MyLib.json"));
+			Assert.Equal(new[] { "de", "fr" }, Sheets(maker).OrderBy(_e => _e));
 		}
 
 		[Fact]
@@ -201,9 +220,14 @@ namespace DnDMaker.Tests
 			var maker = new Maker().EditedAction().Do("dndmaker_savelibrary");
 			Directory.CreateDirectory(Lib(maker, "MyLib", "Languages", "Source"));
 			foreach (var sheet in new[] { "fr", "de" })
-				File.WriteAllText(Lib(maker, "MyLib", "Languages", "Source", sheet + ".csv"), "Add,\"Add it\",\"Add it\",,desc\n");
+				File.WriteAllText(Lib(maker, "MyLib", "Languages", "Source", sheet + ".csv"), Sheet + "\n");
 			return maker.Do("dndmaker_loadlibrary", "no", "answer " + Lib(maker, "MyLib", "MyLib.json"));
 		}
+
+		private const string Sheet = "Add,\"Add \"\"it\"\"\",\"Ajoute \"\"le\"\"\",,desc";
+
+		private static List<string> Sheets(Maker _maker) =>
+			_maker.Find<MenuBarEntry>("menu_translations").ContextMenu.ChildGadgets.OfType<MenuEntry>().Select(_e => _e.Caption).ToList();
 
 		private static string Lib(Maker _maker, params string[] _parts) =>
 			Path.Combine(new[] { _maker.Folder, "cache", "DnD_Cache", "Libraries" }.Concat(_parts).ToArray());

@@ -32,6 +32,7 @@ namespace DnDMaker.Tests
 			Assert.Contains("TextEditorPanel #text <<x = 5 + 1;", maker.Screen);
 			maker.Do("click close");
 			Assert.DoesNotContain("#evaluation_result", maker.Screen);
+			Assert.Contains("#evaluation_result", maker.Do("Evaluate Node").Screen);
 		}
 
 		[Fact]

@@ -17,6 +17,16 @@ namespace DnDMaker.Tests
 		}
 
 		[Fact]
+		public void ClosingTheMakerReleasesItsShortcutsAndStartingItAgainRegistersThemOnce()
+		{
+			using var maker = new Maker().Do("close DesktopTab");
+			Assert.False(KeyboardShortcutManager.Press("Save"));
+			maker.Do("start_dnd_maker", "Save");
+			Assert.Single(KeyboardShortcutManager.Shortcuts, _s => _s.HotkeyName == "Save");
+			Assert.Contains("popup_label GMLVisualMaker_MustMakeLibrary", maker.Screen);
+		}
+
+		[Fact]
 		public void AUserWhoIsNoInternalDeveloperGetsNoCommandAndNoShortcut()
 		{
 			using var maker = new Maker(false, false);
