@@ -29,7 +29,7 @@ internal class EditDisplayArea
     private readonly DnDMakerModule               m_module;
     private const    string                       EDITOR_CACHE_DIR = "${dndmaker_cache_directory}/temp";
     private          DnD.DnDAction                m_action;
-    private          GUIBase                      m_selectedGadget1;
+    private          GUIBase                      m_selectedGadget;
     private          eResizeFlags                 m_resizeAnchors;
     private          bool                         m_clicked;
     private readonly GUIBase                      m_panel;
@@ -77,11 +77,11 @@ internal class EditDisplayArea
     /// </summary>
     private GUIBase SelectedGadget
     {
-        get => m_selectedGadget1;
+        get => m_selectedGadget;
         set
         {
             // Assigning null selects the root, so callers clear a selection by passing null.
-            m_selectedGadget1 = value ?? m_currentNode;
+            m_selectedGadget = value ?? m_currentNode;
             m_currentNode.RequireRender = true;
         }
     }
@@ -815,28 +815,28 @@ internal class EditDisplayArea
                 continue;
             switch ( i )
             {
-                case 0:
+                case ( int ) AnchorArray.TopLeft:
                     flags = eResizeFlags.TOP_LEFT;
                     break;
-                case 1:
+                case ( int ) AnchorArray.TopRight:
                     flags = eResizeFlags.TOP_RIGHT;
                     break;
-                case 2:
+                case ( int ) AnchorArray.BottomRight:
                     flags = eResizeFlags.BOTTOM_RIGHT;
                     break;
-                case 3:
+                case ( int ) AnchorArray.BottomLeft:
                     flags = eResizeFlags.BOTTOM_LEFT;
                     break;
-                case 4:
+                case ( int ) AnchorArray.Left:
                     flags = eResizeFlags.LEFT;
                     break;
-                case 5:
+                case ( int ) AnchorArray.Top:
                     flags = eResizeFlags.TOP;
                     break;
-                case 6:
+                case ( int ) AnchorArray.Right:
                     flags = eResizeFlags.RIGHT;
                     break;
-                case 7:
+                case ( int ) AnchorArray.Bottom:
                     flags = eResizeFlags.BOTTOM;
                     break;
             }
@@ -858,8 +858,8 @@ internal class EditDisplayArea
     }
 
     /// <summary>
-    /// The order here must match the index switch in CheckMouseOverResizeEdge and the size of
-    /// m_anchors.
+    /// Indexes m_anchors, whose size must match the count here; the corners come first, so
+    /// CheckMouseOverResizeEdge finds a corner before the edges it overlaps.
     /// </summary>
     private enum AnchorArray : byte
     {
