@@ -100,7 +100,7 @@ namespace DnDMaker
             m_fallbackSection = null;
 
             BuildStructureRecursively(ret, null, m_libraryNode);
-            return ret as DnDLibrary;
+            return ret;
         }
 
         /// <summary>
@@ -296,8 +296,6 @@ namespace DnDMaker
 
                 nameLabel.EditLabelInPlace(true);
                 String currentName = nameLabel.Caption;
-                // A per-iteration copy, so each lambda captures its own node.
-                TreeViewNode node1 = node;
                 nameLabel.OnEditComplete.DoOnce(
                     (_old, _rename) =>
                         {
@@ -309,28 +307,28 @@ namespace DnDMaker
                             }
 
                             {
-                                DnDLibrary action = node1.Tag as DnDLibrary;
-                                if (action != null)
+                                DnDLibrary library = node.Tag as DnDLibrary;
+                                if (library != null)
                                 {
                                     // Characters that are invalid in file names are stripped from
                                     // the library name only. Section and action names are stored
                                     // as typed.
-                                    action.LibraryName = GetSafeFileName(_rename);
+                                    library.LibraryName = GetSafeFileName(_rename);
                                     return;
                                 }
                             }
 
                             {
-                                DnDSection action = node1.Tag as DnDSection;
-                                if (action != null)
+                                DnDSection section = node.Tag as DnDSection;
+                                if (section != null)
                                 {
-                                    action.SectionName = _rename;
+                                    section.SectionName = _rename;
                                     return;
                                 }
                             }
 
                             {
-                                DnDAction action = node1.Tag as DnDAction;
+                                DnDAction action = node.Tag as DnDAction;
                                 if (action == null)
                                 {
                                     return;
