@@ -47,7 +47,7 @@ namespace DnDMaker
 
 		#endregion
 
-		#region Constuctor
+		#region Constructor
 
 		/// <summary>
 		/// The window's "panel_action_properties" gadget only hosts a new stack panel; m_panel is

@@ -87,7 +87,7 @@ namespace DnDMaker
 
         EditDisplayArea m_editArea;
 
-        ActionPropertiesPanel m_actionPropertes;
+        ActionPropertiesPanel m_actionProperties;
 
         GroupCodeView m_codeView;
 
@@ -157,7 +157,7 @@ namespace DnDMaker
             m_layoutGroups = new LayoutGroupsTree(this, m_makerWindow);
             m_libraryView = new Library(this, m_makerWindow);
             m_editArea = new EditDisplayArea(this, m_makerWindow);
-            m_actionPropertes = new ActionPropertiesPanel(this, m_makerWindow);
+            m_actionProperties = new ActionPropertiesPanel(this, m_makerWindow);
             m_codeView = new GroupCodeView(m_makerWindow);
             m_layoutWizard = new LayoutWizard.LayoutWizard(this);
             // Hookup callbacks
@@ -241,7 +241,7 @@ namespace DnDMaker
             m_propertiesPanel.Deselect();
             m_layoutPanel.Deselect();
             m_layoutGroups.Deselect();
-            m_actionPropertes.Deselect();
+            m_actionProperties.Deselect();
             CurrentAction = null;
         }
 
@@ -261,7 +261,7 @@ namespace DnDMaker
             m_libraryView.AddAction(_action, true);
             m_libraryView.Select(_action);
             m_layoutGroups.SetAction(_action);
-            m_actionPropertes.Select(_action);
+            m_actionProperties.Select(_action);
             m_propertiesPanel.Deselect();
             m_layoutPanel.Deselect();
             m_designerTitle.LocalisationArguments = new string[] { _action.ActionName };
@@ -415,7 +415,7 @@ namespace DnDMaker
                 Log.WriteLine(eLog.warning, $"Error registering shortcut '{hotkeyName}' in {nameof(DnDMakerModule)} - Action is required");
                 return null;
             }
-            Shortcut shortcut = new ModuleShortcut(hotkeyName, action, (IProvideIDE)this);
+            Shortcut shortcut = new ModuleShortcut(hotkeyName, action, this);
             shortcut.IsDeveloperOnly = true;
             KeyboardShortcutManager.RegisterShortcut(shortcut);
             return shortcut;
@@ -543,10 +543,9 @@ namespace DnDMaker
                             entry.RemoveFromParent();
                         foreach (var file in m_library.TranslationFiles.Keys)
                         {
-                            var fileKey = file;
                             // The lambda looks up the table by key when the entry is clicked, so
                             // the dictionary's current value is edited.
-                            langMenu.ContextMenu.AddEntry(0, file, null, null, () => EditLanguage(m_library.TranslationFiles[fileKey], true));
+                            langMenu.ContextMenu.AddEntry(0, file, null, null, () => EditLanguage(m_library.TranslationFiles[file], true));
                         }
                     }
 
@@ -844,7 +843,7 @@ namespace DnDMaker
             m_layoutGroups.SetAction(action);
             m_editArea.Set(action);
             m_codeView.Set(action);
-            m_actionPropertes.Select(action);
+            m_actionProperties.Select(action);
             EditSection();
             m_designerTitle.LocalisationArguments = new string[] { action.ActionName };
         }
@@ -853,7 +852,7 @@ namespace DnDMaker
         {
             var section = m_libraryView.GetSelectedSection();
             if (section != null)
-                m_actionPropertes.SetSection(section);
+                m_actionProperties.SetSection(section);
         }
 
         [PluginFunction("dndmaker_renamesectionoraction", "", "Rename the selected library section")]
