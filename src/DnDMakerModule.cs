@@ -7,6 +7,7 @@ using System.Xml;
 using Core.CoreOS.FileAPI;
 using CorePlugins.Attributes;
 using DnDMaker.DnD;
+using DnDMaker.Hotkeys;
 using DnDMaker.LayoutWizard;
 using EvdaRenStudio.Core.Utils;
 using EvdaRenStudio.DnD;
@@ -385,19 +386,19 @@ namespace DnDMaker
         Shortcut[] AddShortcuts()
         {
             var shortcuts = new List<Shortcut> {
-                AddShortcut("New Library", NewLibrary),
+                AddShortcut(HotkeyNames.NewLibrary, NewLibrary),
                 AddShortcut("Open", LoadLibrary),
                 AddShortcut("Save", SaveLibrary),
-                AddShortcut("Expand Localisation", ExpandLocalisation),
-                AddShortcut("Export Library", ExportLibrary),
+                AddShortcut(HotkeyNames.ExpandLocalisation, ExpandLocalisation),
+                AddShortcut(HotkeyNames.ExportLibrary, ExportLibrary),
                 AddShortcut("Enter", EditNode),
                 AddShortcut("Rename", RenameSectionOrAction),
                 AddShortcut("New", NewNode),
                 AddShortcut("Copy", CopyGadget),
                 AddShortcut("Cut", CutGadget),
                 AddShortcut("Paste", PasteGadget),
-                AddShortcut("Preview Node", PreviewNode),
-                AddShortcut("Evaluate Node", EvaluateNode),
+                AddShortcut(HotkeyNames.PreviewNode, PreviewNode),
+                AddShortcut(HotkeyNames.EvaluateNode, EvaluateNode),
                 AddShortcut("Delete", RemoveGadget),
                 AddShortcut("Backspace", RemoveGadget),
             };

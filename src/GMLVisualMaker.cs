@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using DnDMaker.Hotkeys;
 using EvdaRenStudio;
 using EvdaRenStudio.Core;
 using EvdaRenStudio.GUI;
@@ -36,7 +37,7 @@ namespace DnDMaker
                 pluginCommands.Add(new PluginFunction(PluginCommand, "yy_start_dnd_maker", "Open the Drag and Drop maker application.", "create", typeof(DnDMakerModule)));
                 // The shortcut goes through the command system by name, so it runs the same
                 // registered command as the menu entry.
-                m_shortcut = new GlobalShortcut("Start GMLVisualMaker", delegate { Command.execute(PluginCommand); });
+                m_shortcut = new GlobalShortcut(HotkeyNames.OpenDnDMaker, delegate { Command.execute(PluginCommand); });
                 KeyboardShortcutManager.RegisterShortcut(m_shortcut);
             }
         }
