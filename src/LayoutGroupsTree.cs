@@ -224,8 +224,7 @@ namespace DnDMaker
 
         private Label MakeItem(string _name)
         {
-            Label item = new Label { LayoutID = new LayoutID("name"), Caption = _name, StyleName = "library_tree_label" };
-            return item;
+            return new Label { LayoutID = new LayoutID("name"), Caption = _name, StyleName = "library_tree_label" };
         }
     }
 }
