@@ -21,7 +21,7 @@ namespace DnDMaker
 
 		#endregion
 
-		#region Public Methods
+		#region Construction
 
 		public ArgumentLayoutPanel(DnDMakerModule _module, Window _window)
 		{
@@ -31,7 +31,7 @@ namespace DnDMaker
 
 		#endregion
 
-		#region Private Methods
+		#region Methods
 
 		/// <summary>
 		/// The last selection is tracked by hash code, so selecting the same gadget again does

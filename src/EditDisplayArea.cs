@@ -20,12 +20,12 @@ using GUILayout = EvdaRenStudio.GUI.GUILayout;
 
 namespace DnDMaker;
 
+/// <summary>
+/// Owns the layout being edited and the panel it sits on; all designer input arrives through
+/// the four panel handlers wired in the constructor.
+/// </summary>
 internal class EditDisplayArea
 {
-    /// <summary>
-    /// Owns the layout being edited and the panel it sits on; all designer input arrives through
-    /// the four panel handlers wired in the constructor.
-    /// </summary>
     private readonly DnDMakerModule               m_module;
     private const    string                       EDITOR_CACHE_DIR = "${dndmaker_cache_directory}/temp";
     private          DnD.DnDAction                m_action;
